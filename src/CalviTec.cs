@@ -661,7 +661,7 @@ namespace Resto.Front.Api.CalviTec
 						_logger.InfoOrder($"Change type {payment.Type.Name}", order, "SetType");
 						editSession.ChangePaymentItemSum(sum, min, max, payment, order);
 					}
-					operations.SubmitChanges(editSession, CredentialsHelper.GetCredentials());
+					operations.SubmitChanges(editSession, GetCredentials());
 				}
 				else if (sum != decimal.Zero)
 				{
@@ -671,7 +671,7 @@ namespace Resto.Front.Api.CalviTec
 					// ChangePaymentItemSum needs an existing payment item.
 					var payment1 = editSession.AddPaymentItem(sum, null, type, order);
 					editSession.ChangePaymentItemSum(sum, min, max, payment1, order);
-					operations.SubmitChanges(editSession, CredentialsHelper.GetCredentials());
+					operations.SubmitChanges(editSession, GetCredentials());
 				}
 			}
 			catch (Exception ex)
@@ -860,7 +860,7 @@ namespace Resto.Front.Api.CalviTec
 				table_id = a.Tables.FirstOrDefault()?.Number.ToString(),
 				order_uuid = a.Id.ToString(),
 				order_number = a.Number.ToString(),
-				status = a.Status == OrderStatus.New ? State.New : a.Status == OrderStatus.Bill ? State.Bill : State.Closed,
+				status = a.Status == OrderStatus.New ? State.open : a.Status == OrderStatus.Bill ? State.freeze : State.paid,
 				result_sum = a.ResultSum,
 				full_sum = a.FullSum,
 				discount = a.FullSum - a.ResultSum,

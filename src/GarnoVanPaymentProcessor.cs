@@ -95,7 +95,7 @@ namespace Resto.Front.Api.CalviTec
             // Reached only when manual_return_enabled is off. orderId must be non-null here,
             // because .Value throws InvalidOperationException on null. The stored data object is
             // changed in place, so each status write below is the order's payment state.
-            var data = Storage.GetData(orderId.Value);
+            var data = CalviTec.Storage.GetData(orderId.Value);
             // The status is set to Return before the refund call, so while the request is pending
             // the order shows as being returned.
             data.status = Status.Return;
@@ -143,7 +143,7 @@ namespace Resto.Front.Api.CalviTec
 
             // Same flow as ReturnPayment. orderId must still be non-null even though no order
             // object is given.
-            var data = Storage.GetData(orderId.Value);
+            var data = CalviTec.Storage.GetData(orderId.Value);
             data.status = Status.Return;
             var result = GarnoVan.RefundeOrder(orderId.Value, sum, out var error);
             if (!string.IsNullOrEmpty(error) || result.response_code != 0)
