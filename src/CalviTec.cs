@@ -92,6 +92,14 @@ namespace Resto.Front.Api.CalviTec
 			subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(paymentProcessor, true));
 			subscriptions.Push(PluginContext.Notifications.OrderChanged.Subscribe(this));
 			subscriptions.Push(PluginContext.Notifications.BillChequePrinting.Subscribe(BillChequePrinting));
+			// Entries that ListStorage.Sync sends from the other terminals become the newest entry of
+			// their order here, without being synced back.
+			subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>("Sync", json =>
+			{
+				Storage.AddData(JsonConvert.DeserializeObject<GarnoVanData>(json), false);
+				Storage.Save();
+				return null;
+			}));
 			// The responsible manager becomes the default user_id. A later cashier login in
 			// UserSessionChanged can overwrite it.
 			subscriptions.Push(PluginContext.Notifications.CafeSessionChanged.Subscribe(a => {

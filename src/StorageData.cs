@@ -194,7 +194,7 @@ namespace Resto.Front.Api.CalviTec
                     {
                         // Sends the newest entry for the order as JSON to the same plugin's Sync
                         // operation on the remote terminal.
-                        PluginContext.Operations.CallExternalOperation<string, string>(21016318,
+                        PluginContext.Operations.CallExternalOperation<string, string>(21065818,
                             "Resto.Front.Api.CalviTec", "Sync", JsonConvert.SerializeObject(data), terminal);
                     }
                     catch (Exception ex)

@@ -238,6 +238,18 @@ namespace Tests
         }
 
         [Fact]
+        public void J10_Terminal_sync_sends_the_newest_entry_to_the_Sync_operation_of_the_other_terminals()
+        {
+            var other = new Terminal(Guid.NewGuid(), "Bar");
+            f.Front.Terminals.Add(other);
+            var sent = new GarnoVanData { orderId = Guid.NewGuid(), status = Status.Closed };
+            CalviTec.Storage.AddData(sent);
+            Wait.Until(() => CalviTec.Storage.GetData(sent.orderId) != sent);
+            Assert.Equal(Status.Closed, CalviTec.Storage.GetData(sent.orderId).status);
+            f.Front.Terminals.Remove(other);
+        }
+
+        [Fact]
         public void J11_Dispose_saves_the_storage_and_ends_the_subscriptions()
         {
             var kept = new GarnoVanData { orderId = Guid.NewGuid() };

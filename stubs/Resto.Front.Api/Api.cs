@@ -39,6 +39,7 @@ namespace Resto.Front.Api
     {
         IReadOnlyList<IPaymentType> GetActivePaymentTypes(string paymentSystemKey);
         IDisposable RegisterPaymentSystem(IPaymentProcessor processor, bool canProcessPaymentsOnAllTerminals);
+        IDisposable RegisterExternalOperation<TRequest, TResponse>(string operationName, Func<TRequest, TResponse> handler);
         TResponse CallExternalOperation<TRequest, TResponse>(int moduleId, string pluginName, string operationName, TRequest request, ITerminal terminal);
         IReadOnlyList<IOrder> GetOrders(bool includeDeleted, bool includeDeliveries);
         IOrder TryGetOrderById(Guid orderId);

@@ -176,6 +176,13 @@ namespace Resto.Front.Api.InMemory
             return Disposable.Create(() => PaymentSystems.Remove(processor.PaymentSystemKey));
         }
 
+        public IDisposable RegisterExternalOperation<TRequest, TResponse>(string operationName, Func<TRequest, TResponse> handler)
+        {
+            var key = $"{plugin}/{operationName}";
+            operations[key] = handler;
+            return Disposable.Create(() => operations.Remove(key));
+        }
+
         public TResponse CallExternalOperation<TRequest, TResponse>(int moduleId, string pluginName, string operationName, TRequest request, ITerminal terminal)
         {
             if (!Terminals.Contains(terminal) || !operations.TryGetValue($"{moduleId}/{pluginName}/{operationName}", out var handler))
