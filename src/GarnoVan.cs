@@ -68,9 +68,8 @@ namespace Resto.Front.Api.CalviTec
         {
             error = null;
             var url = Properties.Settings.Default.server + path;
-            _logger.Info($"POST {url} {JsonConvert.SerializeObject(body)}", caller);
-
             var request = JObject.FromObject(body);
+            _logger.Info($"POST {url} {request.ToString(Formatting.None)}", caller);
             request["client_id"] = Properties.Settings.Default.client_id;
             request["secret_key"] = Properties.Settings.Default.secret_key;
 
