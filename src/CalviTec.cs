@@ -121,10 +121,10 @@ namespace Resto.Front.Api.CalviTec
 				Properties.Settings.Default.server = Properties.Settings.Default.server_list[Properties.Settings.Default.server_index];
 			}
 
-			// Status polling starts at once and repeats every 10 seconds. state_callback stretches
-			// the period while it runs.
+			// Status polling starts at once, after the field holds the timer, and repeats every 10
+			// seconds. state_callback stretches the period while it runs.
 			if (Properties.Settings.Default.check_orders)
-				timer = new Timer(state_callback, null, TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(10));
+				(timer = new Timer(state_callback)).Change(TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(10));
 
 			// Проверяем сессии
 			subscriptions.Push(PluginContext.Notifications.UserSessionChanged.Subscribe(ctx =>
@@ -159,12 +159,11 @@ namespace Resto.Front.Api.CalviTec
 				var list = PluginContext.Operations.GetOrders(false, false).Where(a => a.Status == OrderStatus.Closed).ToList()
 						.Where(a => a.Payments.Any(x => x.Type.Id == PaymentType.Id)).ToList()
 						.Select(a => {
-							// Assumes every such order has a storage entry. A missing entry makes
-							// data null, and reading data.response throws.
+							// An order without a storage entry is reported without a status.
 							var data = Storage.GetData(a.Id);
 							return new CloseSessionData()
 							{
-								status = data.response,
+								status = data?.response,
 								order = ConvertToOrder(a),
 							};
 						}).ToList();
@@ -270,7 +269,7 @@ namespace Resto.Front.Api.CalviTec
 							// The first order reuses the service's id_order so the guest already
 							// on the payment page gets this order. The remaining orders receive
 							// fresh Guids.
-							var response = GarnoVan.CreateOrder(order.id_order, first_order.ResultSum, $"Оплата заказа №{first_order.Number}", item, out error);
+							var response = GarnoVan.CreateOrder(order.id_order, first_order.ResultSum, $"Оплата заказа №{first_order.Number}", item, out string error);
 							if (string.IsNullOrEmpty(error) && response != null)
 							{
 								lock (lock_obj)
@@ -292,7 +291,7 @@ namespace Resto.Front.Api.CalviTec
 						Parallel.ForEach(orders.Skip(1), iiko_order =>
 						{
 							var item = ConvertToOrder(iiko_order);
-							var response = GarnoVan.CreateOrder(Guid.NewGuid().ToString(), iiko_order.ResultSum, $"Оплата заказа №{iiko_order.Number}", item, out error);
+							var response = GarnoVan.CreateOrder(Guid.NewGuid().ToString(), iiko_order.ResultSum, $"Оплата заказа №{iiko_order.Number}", item, out string error);
 							if (string.IsNullOrEmpty(error) && response != null)
 							{
 								lock (lock_obj)
@@ -329,7 +328,7 @@ namespace Resto.Front.Api.CalviTec
 						Task.Run(() =>
 						{
 							var item = ConvertToOrder(first_order);
-							var response = GarnoVan.CreateOrder(order.id_order, first_order.ResultSum, $"Оплата заказа №{first_order.Number}", item, out error);
+							var response = GarnoVan.CreateOrder(order.id_order, first_order.ResultSum, $"Оплата заказа №{first_order.Number}", item, out string error);
 							if (string.IsNullOrEmpty(error) && response != null)
 							{
 								lock (lock_obj)
@@ -347,7 +346,7 @@ namespace Resto.Front.Api.CalviTec
 
 						Parallel.ForEach(orders.Skip(1), iiko_order => {
 							var item = ConvertToOrder(iiko_order);
-							var response = GarnoVan.CreateOrder(Guid.NewGuid().ToString(), iiko_order.ResultSum, $"Оплата заказа №{iiko_order.Number}", item, out error);
+							var response = GarnoVan.CreateOrder(Guid.NewGuid().ToString(), iiko_order.ResultSum, $"Оплата заказа №{iiko_order.Number}", item, out string error);
 							if (string.IsNullOrEmpty(error) && response != null)
 							{
 								lock (lock_obj)
@@ -546,8 +545,9 @@ namespace Resto.Front.Api.CalviTec
 										{
 											// With a split payment, only the "main" part is booked
 											// to the order. For example, 1000 captured with 700
-											// main and 300 to another destination books 700.
-											sum = response.split.FirstOrDefault(a => a.type_dst == "main").amount;
+											// main and 300 to another destination books 700; a split
+											// without a main part books nothing.
+											sum = response.split.FirstOrDefault(a => a.type_dst == "main")?.amount ?? decimal.Zero;
 										}
 
 										if (sum == decimal.Zero)
@@ -685,12 +685,13 @@ namespace Resto.Front.Api.CalviTec
 			catch (Exception ex)
 			{
 				_logger.ErrorOrder($"Failed to set payment type {type?.Name}", orderId, ex, "SetType");
+				throw;
 			}
 		}
 
 		/// <summary>
 		/// Storage is saved before unsubscribing so that status changes made by running handlers
-		/// are written. The token then cancels only check tasks that have not started.
+		/// are written. The timers stop, and the token cancels only check tasks that have not started.
 		/// </summary>
 		public void Dispose()
 		{
@@ -707,6 +708,8 @@ namespace Resto.Front.Api.CalviTec
 			{
 				subscription.Dispose();
 			}
+      timer?.Dispose();
+      timer2?.Dispose();
       source?.Cancel();
 		}
 		public static ICredentials GetCredentials()
@@ -825,8 +828,11 @@ namespace Resto.Front.Api.CalviTec
 						_logger.InfoOrder($"Stored order data: {JsonConvert.SerializeObject(data)}", order, "OnNext");
 
 						var response = GarnoVan.CreateOrder(data.data.id_order, order.ResultSum, $"Оплата заказа №{order.Number}", iiko_order, out string error);
-						data.order = iiko_order;
-						data.data = response;
+						if (string.IsNullOrEmpty(error))
+						{
+							data.order = iiko_order;
+							data.data = response;
+						}
 					}
 					else
 					{

@@ -141,8 +141,13 @@ namespace Resto.Front.Api.CalviTec
                 return;
             }
 
-            // Same flow as ReturnPayment. orderId must still be non-null even though no order
-            // object is given.
+            // Same flow as ReturnPayment. Without an order id nothing can be refunded on the
+            // service, so the return is aborted.
+            if (!orderId.HasValue)
+            {
+                throw new PaymentActionFailedException("Не найден заказ для возврата", false);
+            }
+
             var data = CalviTec.Storage.GetData(orderId.Value);
             data.status = Status.Return;
             var result = GarnoVan.RefundeOrder(orderId.Value, sum, out var error);

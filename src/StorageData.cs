@@ -148,7 +148,7 @@ namespace Resto.Front.Api.CalviTec
         /// </summary>
         public void AddData(T item, bool sync = true)
         {
-            storage.GetData().Add(item);
+            lock (storage) storage.GetData().Add(item);
             if (sync) Save(item.orderId);
         }
 
@@ -157,22 +157,22 @@ namespace Resto.Front.Api.CalviTec
         /// </summary>
         public void RemoveData(Guid OrderId)
         {
-            storage.GetData().RemoveAll(a => a.orderId == OrderId);
+            lock (storage) storage.GetData().RemoveAll(a => a.orderId == OrderId);
             Save();
         }
 
         /// <summary>
-        /// ToList takes a snapshot so the search does not run over the live list; the last match
-        /// wins.
+        /// Searches a snapshot taken under the list's lock, so it does not run over the live list
+        /// while another thread changes it; the last match wins.
         /// </summary>
         internal T GetData(Guid OrderId)
         {
-            return storage.GetData().ToList().LastOrDefault(a => a.orderId == OrderId);
+            return GetAllData().LastOrDefault(a => a.orderId == OrderId);
         }
 
         internal List<T> GetAllData()
         {
-            return storage.GetData().ToList();
+            lock (storage) return storage.GetData().ToList();
         }
 
         /// <summary>
@@ -212,7 +212,7 @@ namespace Resto.Front.Api.CalviTec
         {
             try
             {
-                List<T> data = storage.GetData().ToList();
+                List<T> data = GetAllData();
                 storage.Save(JsonConvert.SerializeObject(data));
             }
             catch (Exception ex)

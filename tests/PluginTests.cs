@@ -117,6 +117,14 @@ namespace Tests
             Assert.Equal(400, f.Service.Orders[id].amount);
             Assert.Equal(2, f.Service.Orders[id].order["items"].Count());
 
+            // An update the service does not answer keeps the stored id_order, and the next change is sent.
+            Settings.Default.server = $"http://127.0.0.1:{Wait.FreePort()}";
+            second.Items = second.Items.Append(new ProductItem("Bread", 50)).ToList();
+            f.Front.ChangeOrder(second);
+            Assert.Equal(id, data.data.id_order);
+            f.Front.ChangeOrder(second);
+            Assert.Equal(450, f.Service.Orders[id].amount);
+
             f.Front.DeleteOrder(second);
             Assert.False(f.Service.Orders.ContainsKey(id));
             Assert.Equal(Status.Canceled, data.status);
@@ -156,14 +164,21 @@ namespace Tests
             Settings.Default["bill_order_before_payment"] = true;
             var paid = f.NewOrder(41);
             var shortPaid = f.NewOrder(42);
+            var tipsFirst = f.NewOrder(43);
             var paidRequest = f.Request(new { order_uuid = paid.Id });
             var shortRequest = f.Request(new { order_uuid = shortPaid.Id });
-            Wait.Until(() => f.Service.Orders[paidRequest].amount > 0 && f.Service.Orders[shortRequest].amount > 0);
+            var tipsRequest = f.Request(new { order_uuid = tipsFirst.Id });
+            Wait.Until(() => new[] { paidRequest, shortRequest, tipsRequest }.All(a => f.Service.Orders[a].amount > 0));
 
             f.Service.Pay(paidRequest, null, 50);
             f.Service.Pay(shortRequest, 100, 0);
-            Wait.Until(() => CalviTec.Storage.GetData(paid.Id)?.status == Status.Closed
+            // Tips alone leave the split without a main part: nothing is booked until the order is paid.
+            f.Service.Pay(tipsRequest, 0, 50);
+            Wait.Until(() => CalviTec.Storage.GetData(tipsFirst.Id)?.response?.amount_captured_parent == 50);
+            f.Service.Pay(tipsRequest, null, 0);
+            Wait.Until(() => CalviTec.Storage.GetData(paid.Id)?.status == Status.Closed && CalviTec.Storage.GetData(tipsFirst.Id)?.status == Status.Closed
                 && f.Front.Warnings.Any(a => a.StartsWith($"Заказ {shortPaid.Number}:")) && CalviTec.Storage.GetData(shortPaid.Id)?.status == Status.New);
+            Assert.DoesNotContain(f.Front.Warnings, a => a.StartsWith($"Заказ {tipsFirst.Number}:"));
 
             Assert.Equal(OrderStatus.Closed, paid.Status);
             Assert.Equal(300, paid.PaymentItems.Single().Sum);
@@ -214,11 +229,15 @@ namespace Tests
         public void J07_Shift_opening_and_closing_are_reported_and_closing_clears_the_storage()
         {
             var order = f.PaidOrder(71, 300);
+            var unstored = f.NewOrder(72);
+            CalviTec.SetType(f.GarnoVanType, unstored.Id, 300, 300, 300, f.Front);
+            f.Front.PayOrder(unstored, true, null, null);
             f.Front.CloseCafeSession();
             var closing = f.Service.Sessions.Last();
             Assert.Equal("/session/close", (string)closing["session"]);
             var reported = closing["orders"].Single(a => (string)a["order"]["order_uuid"] == order.Id.ToString());
             Assert.Equal(300, (decimal)reported["status"]["amount_captured_parent"]);
+            Assert.Equal(JTokenType.Null, closing["orders"].Single(a => (string)a["order"]["order_uuid"] == unstored.Id.ToString())["status"].Type);
             Assert.Empty(CalviTec.Storage.GetAllData());
 
             f.Front.OpenCafeSession(f.Manager);

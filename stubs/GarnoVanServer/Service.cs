@@ -73,7 +73,8 @@ namespace GarnoVanServer
         }
 
         /// <summary>
-        /// A guest pays an order: the amount, by default what is left of it, and the tips.
+        /// A guest pays an order: the amount, by default what is left of it, and the tips. The
+        /// status splits what was captured into the parts that got money.
         /// </summary>
         public JObject Pay(string id_order, decimal? amount, decimal tips)
         {
@@ -176,7 +177,7 @@ namespace GarnoVanServer
             {
                 order.id_order,
                 amount_captured_parent = order.captured + order.tips,
-                split = new[] { new { type_dst = "main", amount = order.captured }, new { type_dst = "tips", amount = order.tips } },
+                split = new[] { new { type_dst = "main", amount = order.captured }, new { type_dst = "tips", amount = order.tips } }.Where(a => a.amount > 0),
             });
         }
 
