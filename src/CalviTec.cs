@@ -171,7 +171,7 @@ namespace Resto.Front.Api.CalviTec
 				GarnoVan.CloseSession(list);
 
 				// Очищаем хранилище после закрытия.
-				Storage.RemoveAllata();
+				Storage.RemoveAllData();
 			}));
 
 			if (Properties.Settings.Default.check_orders) {

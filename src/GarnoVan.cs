@@ -54,7 +54,7 @@ namespace Resto.Front.Api.CalviTec
         /// <summary>
         /// Refunds the service order that the stored entry of the front order holds.
         /// </summary>
-        public static StatusResponse RefundeOrder(Guid orderId, decimal sum, out string error)
+        public static StatusResponse RefundOrder(Guid orderId, decimal sum, out string error)
         {
             var id_order = CalviTec.Storage.GetData(orderId)?.data?.id_order;
             return Post<StatusResponse>("/order/refund", new { id_order, amount = sum }, out error);

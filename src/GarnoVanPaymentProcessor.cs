@@ -99,7 +99,7 @@ namespace Resto.Front.Api.CalviTec
             // The status is set to Return before the refund call, so while the request is pending
             // the order shows as being returned.
             data.status = Status.Return;
-            var result = GarnoVan.RefundeOrder(orderId.Value, sum, out var error);
+            var result = GarnoVan.RefundOrder(orderId.Value, sum, out var error);
             // A refund counts as failed if either the transport reports an error or the service
             // answers with a nonzero response_code. Both must be clean for success.
             if (!string.IsNullOrEmpty(error) || result.response_code != 0)
@@ -150,7 +150,7 @@ namespace Resto.Front.Api.CalviTec
 
             var data = CalviTec.Storage.GetData(orderId.Value);
             data.status = Status.Return;
-            var result = GarnoVan.RefundeOrder(orderId.Value, sum, out var error);
+            var result = GarnoVan.RefundOrder(orderId.Value, sum, out var error);
             if (!string.IsNullOrEmpty(error) || result.response_code != 0)
             {
                 _logger.ErrorOrder("Refund error: " + (error ?? result.response_desc), orderId, nameof(ReturnPaymentWithoutOrder));

@@ -223,7 +223,7 @@ namespace Resto.Front.Api.CalviTec
             if (orderId.HasValue) Sync(orderId.Value);
         }
 
-        internal void RemoveAllata()
+        internal void RemoveAllData()
         {
             storage.RemoveAllData();
         }

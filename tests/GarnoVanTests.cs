@@ -55,12 +55,12 @@ namespace Tests
             CalviTec.Storage.AddData(new GarnoVanData { orderId = orderId, data = created }, false);
             service.Pay(created.id_order, 200, 0);
 
-            var refund = GarnoVan.RefundeOrder(orderId, 250, out var error);
+            var refund = GarnoVan.RefundOrder(orderId, 250, out var error);
             Assert.NotEqual(0, refund.response_code);
             Assert.Equal(refund.response_desc, error);
             Assert.Equal(200, service.Orders[created.id_order].captured);
 
-            GarnoVan.RefundeOrder(orderId, 200, out error);
+            GarnoVan.RefundOrder(orderId, 200, out error);
             Assert.Null(error);
             Assert.Equal(0, service.Orders[created.id_order].captured);
 
