@@ -67,8 +67,8 @@ namespace Resto.Front.Api.CalviTec
 			Properties.Settings.Default.Save();
 		}
 
-		private Timer timer;
-		private Timer timer2;
+		private Timer stateTimer;
+		private Timer orderListTimer;
 		private readonly CancellationTokenSource source = new CancellationTokenSource();
 
 		public CalviTec()
@@ -124,7 +124,7 @@ namespace Resto.Front.Api.CalviTec
 			// Status polling starts at once, after the field holds the timer, and repeats every 10
 			// seconds. state_callback stretches the period while it runs.
 			if (Properties.Settings.Default.check_orders)
-				(timer = new Timer(state_callback)).Change(TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(10));
+				(stateTimer = new Timer(state_callback)).Change(TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(10));
 
 			// Проверяем сессии
 			subscriptions.Push(PluginContext.Notifications.UserSessionChanged.Subscribe(ctx =>
@@ -177,7 +177,7 @@ namespace Resto.Front.Api.CalviTec
 			if (Properties.Settings.Default.check_orders) {
 				// Starts 10 seconds after polling so the two timers do not make their first
 				// requests together.
-				timer2 = new Timer(order_list_callback, null, TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10));
+				orderListTimer = new Timer(order_list_callback, null, TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10));
 			}
 		}
 
@@ -231,7 +231,7 @@ namespace Resto.Front.Api.CalviTec
 			{
 				// Pushing the next run an hour ahead stops overlapping calls while the request
 				// runs. The finally block restores the 10-second period.
-				timer2.Change(TimeSpan.FromHours(1), TimeSpan.FromHours(1));
+				orderListTimer.Change(TimeSpan.FromHours(1), TimeSpan.FromHours(1));
 				var list = GarnoVan.GetOrders(out error);
 				// If the list request fails, this run is skipped and the next tick retries.
 				if (!string.IsNullOrEmpty(error)) return;
@@ -406,7 +406,7 @@ namespace Resto.Front.Api.CalviTec
 			}
 			finally
 			{
-				timer2.Change(TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10));
+				orderListTimer.Change(TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10));
 			}
 		}
 
@@ -493,7 +493,7 @@ namespace Resto.Front.Api.CalviTec
 			try
 			{
 				// Чтобы колбэк не отрабатывал пока скрипт работает
-				timer.Change(TimeSpan.FromHours(1), TimeSpan.FromHours(1));
+				stateTimer.Change(TimeSpan.FromHours(1), TimeSpan.FromHours(1));
 
 				// Only entries already known to the service (with an id_order) and not in progress
 				// are checked. Marking them Wait first stops the next tick from starting a second
@@ -640,7 +640,7 @@ namespace Resto.Front.Api.CalviTec
 			finally
 			{
 				// Чтобы колбэк отрабатывал после того как весь скрипт отработал
-				timer.Change(TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10));
+				stateTimer.Change(TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10));
 			}
 		}
 
@@ -677,8 +677,8 @@ namespace Resto.Front.Api.CalviTec
 					_logger.InfoOrder($"Add type {type.Name}", order, "SetType");
 					// The item is added first and its limits are set afterwards, because
 					// ChangePaymentItemSum needs an existing payment item.
-					var payment1 = editSession.AddPaymentItem(sum, null, type, order);
-					editSession.ChangePaymentItemSum(sum, min, max, payment1, order);
+					var addedPayment = editSession.AddPaymentItem(sum, null, type, order);
+					editSession.ChangePaymentItemSum(sum, min, max, addedPayment, order);
 					operations.SubmitChanges(editSession, GetCredentials());
 				}
 			}
@@ -708,8 +708,8 @@ namespace Resto.Front.Api.CalviTec
 			{
 				subscription.Dispose();
 			}
-      timer?.Dispose();
-      timer2?.Dispose();
+      stateTimer?.Dispose();
+      orderListTimer?.Dispose();
       source?.Cancel();
 		}
 		public static ICredentials GetCredentials()
@@ -862,27 +862,27 @@ namespace Resto.Front.Api.CalviTec
 		/// A null order gives an empty Order. Every status other than New and Bill is reported as
 		/// Closed.
 		/// </summary>
-		public static Order ConvertToOrder(IOrder a)
+		public static Order ConvertToOrder(IOrder order)
 		{
-			if (a == null)
+			if (order == null)
 			{
 				return new Order();
 			}
 
 			return new Order()
 			{
-				table_id = a.Tables.FirstOrDefault()?.Number.ToString(),
-				order_uuid = a.Id.ToString(),
-				order_number = a.Number.ToString(),
-				status = a.Status == OrderStatus.New ? State.open : a.Status == OrderStatus.Bill ? State.freeze : State.paid,
-				result_sum = a.ResultSum,
-				full_sum = a.FullSum,
-				discount = a.FullSum - a.ResultSum,
-				items = GetOrderItems(a.Items),
-				waiter_id = (a.Waiter ?? a.Cashier)?.Id.ToString(),
-				waiter_name = (a.Waiter?.Name ?? a.Cashier?.Name)?.ToString(),
-				pos_order_type = GetOrderType(a),
-				waiter_phone = GetPhone(a.Waiter?.CellPhone),
+				table_id = order.Tables.FirstOrDefault()?.Number.ToString(),
+				order_uuid = order.Id.ToString(),
+				order_number = order.Number.ToString(),
+				status = order.Status == OrderStatus.New ? State.open : order.Status == OrderStatus.Bill ? State.freeze : State.paid,
+				result_sum = order.ResultSum,
+				full_sum = order.FullSum,
+				discount = order.FullSum - order.ResultSum,
+				items = GetOrderItems(order.Items),
+				waiter_id = (order.Waiter ?? order.Cashier)?.Id.ToString(),
+				waiter_name = (order.Waiter?.Name ?? order.Cashier?.Name)?.ToString(),
+				pos_order_type = GetOrderType(order),
+				waiter_phone = GetPhone(order.Waiter?.CellPhone),
 			};
 		}
 
@@ -906,15 +906,15 @@ namespace Resto.Front.Api.CalviTec
 			return cellPhone;
 		}
 
-		private static string GetOrderType(IOrder a)
+		private static string GetOrderType(IOrder order)
 		{
 			// Доставка
-			if (a is IDeliveryOrder)
+			if (order is IDeliveryOrder)
 			{
 				return "delivery";
 			}
 			// Банкет
-			if (a.IsBanquetOrder)
+			if (order.IsBanquetOrder)
 			{
 				return "banquet";
 			}
@@ -937,19 +937,19 @@ namespace Resto.Front.Api.CalviTec
 				if (item is IOrderProductItem)
 				{
 					// Простой товар или основная часть составного товара
-					var item2 = item as IOrderProductItem;
+					var productItem = item as IOrderProductItem;
 
 					list.Add(new Item()
 					{
-						id = item2.Id.ToString(),
-						name = item2.Product.Name,
-						vat = item2.TaxPercent ?? 0,
-						result_sum = item2.ResultSum,
-						quantity = item2.Amount,
-						description = item2.Product.Description,
-						base_price = item2.Price,
-						price = item2.ResultSum / item2.Amount,
-						discount = item2.Price - (item2.ResultSum / item2.Amount),
+						id = productItem.Id.ToString(),
+						name = productItem.Product.Name,
+						vat = productItem.TaxPercent ?? 0,
+						result_sum = productItem.ResultSum,
+						quantity = productItem.Amount,
+						description = productItem.Product.Description,
+						base_price = productItem.Price,
+						price = productItem.ResultSum / productItem.Amount,
+						discount = productItem.Price - (productItem.ResultSum / productItem.Amount),
 						thumb = "",
 					});
 
@@ -973,28 +973,28 @@ namespace Resto.Front.Api.CalviTec
 				else if (item is IOrderCompoundItem)
 				{
 					// Составной товар
-					var item2 = item as IOrderCompoundItem;
+					var compoundItem = item as IOrderCompoundItem;
 
 					// Первичная часть
-					if (item2.PrimaryComponent != null)
+					if (compoundItem.PrimaryComponent != null)
 					{
 						list.Add(new Item()
 						{
-							id = item2.PrimaryComponent.Id.ToString(),
-							name = item2.PrimaryComponent.Product.Name,
-							vat = item2.PrimaryComponent.TaxPercent ?? 0,
-							result_sum = item2.PrimaryComponent.ResultSum,
-							quantity = item2.Amount,
-							description = item2.PrimaryComponent.Product.Description,
-							base_price = item2.PrimaryComponent.Price,
-							price = item2.PrimaryComponent.ResultSum / item2.Amount,
-							discount = item2.PrimaryComponent.Price - (item2.PrimaryComponent.ResultSum / item2.Amount),
+							id = compoundItem.PrimaryComponent.Id.ToString(),
+							name = compoundItem.PrimaryComponent.Product.Name,
+							vat = compoundItem.PrimaryComponent.TaxPercent ?? 0,
+							result_sum = compoundItem.PrimaryComponent.ResultSum,
+							quantity = compoundItem.Amount,
+							description = compoundItem.PrimaryComponent.Product.Description,
+							base_price = compoundItem.PrimaryComponent.Price,
+							price = compoundItem.PrimaryComponent.ResultSum / compoundItem.Amount,
+							discount = compoundItem.PrimaryComponent.Price - (compoundItem.PrimaryComponent.ResultSum / compoundItem.Amount),
 							thumb = "",
 						});
 
-						if (item2.PrimaryComponent.Modifiers.Count > 0)
+						if (compoundItem.PrimaryComponent.Modifiers.Count > 0)
 						{
-							foreach (var mod in item2.PrimaryComponent.Modifiers)
+							foreach (var mod in compoundItem.PrimaryComponent.Modifiers)
 							{
 								list.Add(new Item()
 								{
@@ -1014,25 +1014,25 @@ namespace Resto.Front.Api.CalviTec
 					}
 
 					// Вторичная часть
-					if (item2.SecondaryComponent != null)
+					if (compoundItem.SecondaryComponent != null)
 					{
 						list.Add(new Item()
 						{
-							id = item2.SecondaryComponent.Id.ToString(),
-							name = item2.SecondaryComponent.Product.Name,
-							vat = item2.SecondaryComponent.TaxPercent ?? 0,
-							result_sum = item2.SecondaryComponent.ResultSum,
-							quantity = item2.Amount,
-							description = item2.SecondaryComponent.Product.Description,
-							base_price = item2.SecondaryComponent.Price,
-							price = item2.SecondaryComponent.ResultSum / item2.Amount,
-							discount = item2.SecondaryComponent.Price - (item2.SecondaryComponent.ResultSum / item2.Amount),
+							id = compoundItem.SecondaryComponent.Id.ToString(),
+							name = compoundItem.SecondaryComponent.Product.Name,
+							vat = compoundItem.SecondaryComponent.TaxPercent ?? 0,
+							result_sum = compoundItem.SecondaryComponent.ResultSum,
+							quantity = compoundItem.Amount,
+							description = compoundItem.SecondaryComponent.Product.Description,
+							base_price = compoundItem.SecondaryComponent.Price,
+							price = compoundItem.SecondaryComponent.ResultSum / compoundItem.Amount,
+							discount = compoundItem.SecondaryComponent.Price - (compoundItem.SecondaryComponent.ResultSum / compoundItem.Amount),
 							thumb = "",
 						});
 
-						if (item2.SecondaryComponent.Modifiers.Count > 0)
+						if (compoundItem.SecondaryComponent.Modifiers.Count > 0)
 						{
-							foreach (var mod in item2.SecondaryComponent.Modifiers)
+							foreach (var mod in compoundItem.SecondaryComponent.Modifiers)
 							{
 								list.Add(new Item()
 								{
@@ -1052,7 +1052,7 @@ namespace Resto.Front.Api.CalviTec
 					}
 
 					// Общие модификаторы
-					foreach (var mod in item2.CommonModifiers)
+					foreach (var mod in compoundItem.CommonModifiers)
 					{
 						list.Add(new Item()
 						{

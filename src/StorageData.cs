@@ -47,8 +47,8 @@ namespace Resto.Front.Api.CalviTec
         public Storage(string filename)
         {
             this.filename = filename;
-            string text = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), filename);
-            if (!File.Exists(text))
+            string path = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), filename);
+            if (!File.Exists(path))
             {
                 data = new T();
             }
@@ -56,7 +56,7 @@ namespace Resto.Front.Api.CalviTec
             {
                 try
                 {
-                    data = JsonConvert.DeserializeObject<T>(File.ReadAllText(text));
+                    data = JsonConvert.DeserializeObject<T>(File.ReadAllText(path));
                 }
                 catch (Exception ex)
                 {
