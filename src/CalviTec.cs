@@ -78,7 +78,7 @@ namespace Resto.Front.Api.CalviTec
 			paymentProcessor = new GarnoVanPaymentProcessor();
 			// Storage is static, so every handler and timer callback in this instance shares one
 			// list persisted to data.json.
-			Storage = new ListStorage<GarnoVanData>($"data.json");
+			Storage = new ListStorage<GarnoVanData>("data.json");
 
 			// Ставим в очередь заново заказы которые что то делали когда плагин вырубили
 			foreach (var data in Storage.GetAllData().Where(a => a.status == Status.Wait))
@@ -138,7 +138,7 @@ namespace Resto.Front.Api.CalviTec
 						// Other users with open sessions are only logged.
 						if (user.GetUserRoles().Any(x => x.Name == Properties.Settings.Default.cashier_role))
 						{
-							_logger.Info($"Current user is cashier", ".ctor");
+							_logger.Info("Current user is cashier", ".ctor");
 							Properties.Settings.Default.user_id = user.Id;
 							Properties.Settings.Default.Save();
 						}
@@ -469,7 +469,7 @@ namespace Resto.Front.Api.CalviTec
 			var url = Properties.Settings.Default.bill_url
 				.Replace("${order_uuid}", orderId.ToString())
 				.Replace("${client_id}", Properties.Settings.Default.client_id)
-				.Replace("${result_sum}", PluginContext.Operations.GetOrderById(orderId).ResultSum.ToString().Replace(",", "."))
+				.Replace("${result_sum}", order.ResultSum.ToString().Replace(",", "."))
 				.Replace("${payment_sum}", (order.ResultSum - order.ProcessedPaymentsSum).ToString().Replace(",", "."))
 				.Replace("${waiter_id}", order.Waiter?.Id.ToString())
 				.Replace("${order_number}", order.Number.ToString())
@@ -564,7 +564,7 @@ namespace Resto.Front.Api.CalviTec
 										if (order.Status != OrderStatus.Bill && Properties.Settings.Default.bill_order_before_payment)
 										{
 											// Печатаем невыбитые позиции номенклатуры, чтобы если заказ на Пэй2Ме закрыт, то вылезло предупреждение в приложении что не всё отозвалось на кассе
-											var cooking_items = order.Items.Where(a => a is IOrderCookingItem).Select(a => a as IOrderCookingItem).Where(a => !a.PrintTime.HasValue).ToList();
+											var cooking_items = order.Items.OfType<IOrderCookingItem>().Where(a => !a.PrintTime.HasValue).ToList();
 											if (cooking_items.Count > 0)
 											{
 												PluginContext.Operations.PrintOrderItems(order, cooking_items, PluginContext.Operations.AuthenticateByUser());
@@ -578,7 +578,7 @@ namespace Resto.Front.Api.CalviTec
 										// maximum so the cashier cannot change the external
 										// payment.
 										SetType(PaymentType, order.Id, sum, sum, sum, PluginContext.Operations);
-										PluginContext.Operations.PayOrder(order, true, PluginContext.Operations.AuthenticateByUser(), (Resto.Front.Api.Data.Payments.ChequeAdditionalInfo)null);
+										PluginContext.Operations.PayOrder(order, true, PluginContext.Operations.AuthenticateByUser(), null);
 
 										data.status = Status.Closed;
 									}
@@ -760,7 +760,7 @@ namespace Resto.Front.Api.CalviTec
 
 					// A new order is pushed only when a pending entry already exists for the same
 					// table, or a waiter-linked entry exists for the same waiter.
-					if (data_list.Any(a => a.order.table_id == (table.ToString() ?? "")) ||
+					if (data_list.Any(a => a.order.table_id == table.ToString()) ||
 						data_list.Any(x => x.waiter && x.order.waiter_id == value.Entity.Waiter?.Id.ToString()))
 					{
 						var iiko_order = ConvertToOrder(order);
@@ -799,7 +799,7 @@ namespace Resto.Front.Api.CalviTec
 
 				// A closed order still awaiting payment is withdrawn from the service. Orders
 				// already in Wait are left to state_callback.
-				if (order.Status == OrderStatus.Closed && data != null && data.status == Status.New && data != null)
+				if (order.Status == OrderStatus.Closed && data != null && data.status == Status.New)
 				{
 					data.status = Status.Return;
 					GarnoVan.DeleteOrder(data.data.id_order, out string error);
@@ -880,7 +880,7 @@ namespace Resto.Front.Api.CalviTec
 				discount = order.FullSum - order.ResultSum,
 				items = GetOrderItems(order.Items),
 				waiter_id = (order.Waiter ?? order.Cashier)?.Id.ToString(),
-				waiter_name = (order.Waiter?.Name ?? order.Cashier?.Name)?.ToString(),
+				waiter_name = order.Waiter?.Name ?? order.Cashier?.Name,
 				pos_order_type = GetOrderType(order),
 				waiter_phone = GetPhone(order.Waiter?.CellPhone),
 			};
@@ -953,7 +953,7 @@ namespace Resto.Front.Api.CalviTec
 						thumb = "",
 					});
 
-					foreach (var mod in (item as IOrderProductItem).AssignedModifiers)
+					foreach (var mod in productItem.AssignedModifiers)
 					{
 						list.Add(new Item()
 						{

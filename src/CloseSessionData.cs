@@ -8,10 +8,6 @@ namespace Resto.Front.Api.CalviTec
     /// </summary>
     internal class CloseSessionData
     {
-        public CloseSessionData()
-        {
-        }
-
         public StatusResponse status { get; set; }
         public Order order { get; set; }
     }

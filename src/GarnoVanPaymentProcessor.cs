@@ -16,7 +16,7 @@ namespace Resto.Front.Api.CalviTec
     /// </summary>
     public class GarnoVanPaymentProcessor : IPaymentProcessor
     {
-        private static readonly Resto.Front.Api.CalviTec.Logger.PluginLogger _logger = new Resto.Front.Api.CalviTec.Logger.PluginLogger("GarnoVanPaymentProcessor");
+        private static readonly Logger.PluginLogger _logger = new Logger.PluginLogger("GarnoVanPaymentProcessor");
 
         public string PaymentSystemKey => "GarnoVan";
 
@@ -112,7 +112,7 @@ namespace Resto.Front.Api.CalviTec
                     {
                         data.status = Status.Canceled;
                         return;
-                    };
+                    }
                 }
 
                 // On a failed refund the order goes back to Closed, and the exception makes
@@ -161,7 +161,7 @@ namespace Resto.Front.Api.CalviTec
                     {
                         data.status = Status.Canceled;
                         return;
-                    };
+                    }
                 }
 
                 data.status = Status.Closed;
