@@ -93,7 +93,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J01_Start_puts_waiting_entries_back_registers_the_payment_system_and_picks_the_server()
+        public void Start_puts_waiting_entries_back_registers_the_payment_system_and_picks_the_server()
         {
             Assert.Equal(Status.New, CalviTec.Storage.GetData(f.Waiting).status);
             Assert.IsType<GarnoVanPaymentProcessor>(f.Front.PaymentSystems["GarnoVan"]);
@@ -101,7 +101,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J02_Order_sync_creates_updates_and_deletes_orders_on_a_table_with_a_request()
+        public void Order_sync_creates_updates_and_deletes_orders_on_a_table_with_a_request()
         {
             var first = f.NewOrder(21);
             f.Request(new { table_id = "21" });
@@ -139,7 +139,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J03_Service_requests_are_answered_by_waiter_phone_table_and_order_uuid_and_the_rest_deleted()
+        public void Service_requests_are_answered_by_waiter_phone_table_and_order_uuid_and_the_rest_deleted()
         {
             var waiter = f.Front.AddUser("Second waiter", "79000000031", "3131");
             var byPhone = f.NewOrder(31, waiter);
@@ -159,7 +159,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J04_Payment_books_the_main_part_and_a_payment_short_of_the_order_leaves_a_warning()
+        public void Payment_books_the_main_part_and_a_payment_short_of_the_order_leaves_a_warning()
         {
             Settings.Default["bill_order_before_payment"] = true;
             var paid = f.NewOrder(41);
@@ -188,7 +188,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J05_Bill_footer_holds_the_stored_payment_page_or_the_filled_bill_url()
+        public void Bill_footer_holds_the_stored_payment_page_or_the_filled_bill_url()
         {
             Settings.Default["always_gen_url"] = false;
             var stored = f.NewOrder(51);
@@ -206,7 +206,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J06_Payment_system_refuses_manual_adding_and_refunds_returns_on_the_service()
+        public void Payment_system_refuses_manual_adding_and_refunds_returns_on_the_service()
         {
             var order = f.NewOrder(61);
             Assert.Throws<PaymentActionFailedException>(() => f.Front.AddPaymentByHand(order, f.GarnoVanType, f.Cashier));
@@ -226,7 +226,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J07_Shift_opening_and_closing_are_reported_and_closing_clears_the_storage()
+        public void Shift_opening_and_closing_are_reported_and_closing_clears_the_storage()
         {
             var order = f.PaidOrder(71, 300);
             var unstored = f.NewOrder(72);
@@ -245,7 +245,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J08_Staff_manager_then_a_cashier_role_login_become_the_user_signed_in_as()
+        public void Staff_manager_then_a_cashier_role_login_become_the_user_signed_in_as()
         {
             f.Front.OpenCafeSession(f.Manager);
             Assert.Equal(f.Manager.Id, Settings.Default.user_id);
@@ -257,7 +257,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J10_Terminal_sync_sends_the_newest_entry_to_the_Sync_operation_of_the_other_terminals()
+        public void Terminal_sync_sends_the_newest_entry_to_the_Sync_operation_of_the_other_terminals()
         {
             var other = new Terminal(Guid.NewGuid(), "Bar");
             f.Front.Terminals.Add(other);
@@ -269,7 +269,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J11_Dispose_saves_the_storage_and_ends_the_subscriptions()
+        public void Dispose_saves_the_storage_and_ends_the_subscriptions()
         {
             var kept = new GarnoVanData { orderId = Guid.NewGuid() };
             CalviTec.Storage.AddData(kept, false);

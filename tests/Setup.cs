@@ -4,16 +4,17 @@ using Xunit.Abstractions;
 using Xunit.Sdk;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
-[assembly: TestCollectionOrderer("Tests.ByName", "Tests")]
-[assembly: TestCaseOrderer("Tests.ByName", "Tests")]
+[assembly: TestCollectionOrderer("Tests.InOrder", "Tests")]
+[assembly: TestCaseOrderer("Tests.InOrder", "Tests")]
 
 namespace Tests
 {
     /// <summary>
-    /// Runs the collections, and the tests of a class, in the order of their names: the plugin's
-    /// timers live as long as the process, so its collection comes after the client's.
+    /// Runs the collections in the order of their names, and the tests of a class in the order they
+    /// are written: the plugin's timers live as long as the process, so its collection comes after
+    /// the client's, and its tests share the one plugin, which the last one disposes.
     /// </summary>
-    public class ByName : ITestCollectionOrderer, ITestCaseOrderer
+    public class InOrder : ITestCollectionOrderer, ITestCaseOrderer
     {
         public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections)
         {
@@ -22,7 +23,7 @@ namespace Tests
 
         public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
         {
-            return testCases.OrderBy(a => a.TestMethod.Method.Name);
+            return testCases.OrderBy(a => ((IReflectionMethodInfo)a.TestMethod.Method).MethodInfo.MetadataToken);
         }
     }
 
